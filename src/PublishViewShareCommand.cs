@@ -1,11 +1,8 @@
-using Autodesk.Collaboration.Processing;
 using System.IO;
 using System.Windows.Forms;
 using SharedViews.Properties;
 using Inventor;
 using System;
-using Autodesk.Collaboration.Cmds.Diagnostic;
-using Autodesk.Inventor.Diagnostic;
 using Autodesk.InventorAddins.Common;
 
 namespace SharedViews
@@ -70,8 +67,7 @@ namespace SharedViews
             // whether the current document type and environment are valid.
             bool enableCmd = enable != null ? (bool)enable : SharedViewsAddInServer.Instance.ShareVerifier.IsValidDocumentTypeAndEnvironment();
 
-            // Count > 0 does not protect index 1: a control with exactly one child would fail
-            // here. The create-share child is expected at index 1.
+            // Host collections are 1-based, so index 1 is the first child: the create-share button.
             if (_cmdCtrlPublish != null && _cmdCtrlPublish.ChildControls.Count > 0)
             {
                 var cmdCtrlCreateViewShare = _cmdCtrlPublish.ChildControls[1];
@@ -126,10 +122,37 @@ namespace SharedViews
         }
 
         /// <summary>
+        /// Add button: the File menu's Share entry, with Share View as its child
+        /// </summary>
+        public void AddButton()
+        {
+            var clientId = SharedViewsAddInServer.Instance.AddInClsidString;
+            var controlDefinitions = InvApp.CommandManager.ControlDefinitions;
+            _btnDefPublish = controlDefinitions.AddButtonDefinition(Resources.Share, CmdPublishViewShare, CommandTypesEnum.kQueryOnlyCmdType,
+                clientId, Resources.ShareViewDescription, Resources.ShareViewDescription, null, null);
+            _btnDefCreateShare = controlDefinitions.AddButtonDefinition(Resources.ShareView, CmdCreateViewShare, CommandTypesEnum.kNonShapeEditCmdType,
+                clientId, Resources.ShareViewDescription, Resources.ShareViewDescription, null, null);
+            IsDarkTheme = InvApp.ThemeManager.ActiveTheme.Name.Contains("Dark");
+            this.SetIcons();
+
+            _btnDefCreateShare_OnExecute_Delegate = new ButtonDefinitionSink_OnExecuteEventHandler(this.ButtonDefinition_OnExecute);
+            _btnDefCreateShare.OnExecute += _btnDefCreateShare_OnExecute_Delegate;
+
+            _cmdCtrlPublish = InvApp.UserInterfaceManager.FileBrowserControls.AddButton(_btnDefPublish);
+            _cmdCtrlPublish.KeyTip = ShareFileMenuKeyTip;
+            _cmdCtrlPublish.ChildControls.AddButton(_btnDefCreateShare);
+
+            InvApp.ApplicationEvents.OnApplicationOptionChange += this.OnApplicationOptionChange;
+            this.Enable();
+        }
+
+        /// <summary>
         /// Remove button
         /// </summary>
         public void RemoveButton()
         {
+            InvApp.ApplicationEvents.OnApplicationOptionChange -= this.OnApplicationOptionChange;
+
             // The handler is detached before DeleteControls runs, because DeleteControls nulls
             // _btnDefCreateShare.
             if (_btnDefCreateShare!= null)
@@ -255,12 +278,20 @@ namespace SharedViews
 
                 // Both definitions are dereferenced without a null check, so this handler must not
                 // fire after DeleteControls has cleared them.
-                _btnDefPublish.StandardIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Share_16_dark : Resources.Share_16);
-                _btnDefPublish.LargeIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Share_32_dark : Resources.Share_32);
-
-                _btnDefCreateShare.StandardIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Launch_icon_16_dark : Resources.Launch_icon_16);
-                _btnDefCreateShare.LargeIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Launch_icon_32_dark : Resources.Launch_icon_32);
+                this.SetIcons();
             }
+        }
+
+        /// <summary>
+        /// Gives both definitions the icons of the current theme.
+        /// </summary>
+        private void SetIcons()
+        {
+            _btnDefPublish.StandardIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Share_16_dark : Resources.Share_16);
+            _btnDefPublish.LargeIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Share_32_dark : Resources.Share_32);
+
+            _btnDefCreateShare.StandardIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Launch_icon_16_dark : Resources.Launch_icon_16);
+            _btnDefCreateShare.LargeIcon = PictureDispConverter.ToIPictureDisp(IsDarkTheme ? Resources.Launch_icon_32_dark : Resources.Launch_icon_32);
         }
         #endregion
     }

@@ -1,9 +1,6 @@
-using Autodesk.Collaboration.Core.Diagnostic;
 using Autodesk.Inventor.Automation;
-using Autodesk.Inventor.Diagnostic;
 using Microsoft.Win32;
 using SharedViews.Diagnostic;
-using SharedViews.Diagnostic.Listeners;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -378,6 +375,53 @@ namespace SharedViews
         public void ExecuteCommand(int commandId) { }
 
         #region ApplicationAddInServer Members
+
+        /// <summary>
+        /// Called by the host when it loads the add-in. Offline, the add-in adds nothing.
+        /// </summary>
+        public void Activate(Inventor.ApplicationAddInSite addInSiteObject, bool firstTime)
+        {
+            Instance = this;
+            this.InventorApplication = addInSiteObject.Application;
+            this.InventorHelpManager = this.InventorApplication.HelpManager;
+
+            if (this.OnOfflineMode())
+            {
+                return;
+            }
+
+            this.ShareVerifier = new CollaborationVerifier(this.InventorApplication);
+            this.SharedViewsUi = new SharedViewsUi(this.InventorApplication, this.AddInClsidString);
+            this.AppMenuItem = new PublishViewShareCommand(this.InventorApplication);
+            this.AppMenuItem.AddButton();
+            this.ShowSharedViewsPanelCmdObject = new ShowSharedViewsPanelCmd(this.InventorApplication, this.AddInClsidString);
+            this.BindRibbonButton();
+            this.InventorApplication.UserInterfaceManager.UserInterfaceEvents.OnResetRibbonInterface += this.UserInterfaceEvents_OnResetRibbonInterface;
+            _inventorEventHandler = new InventorEventHandler(this.InventorApplication);
+            this.ActiveTheme = this.InventorApplication.GeneralOptions.FrameColor;
+        }
+
+        /// <summary>
+        /// Called by the host when it unloads the add-in: undoes Activate.
+        /// </summary>
+        public void Deactivate()
+        {
+            this.terminateShareViewWindows();
+
+            // Offline, Activate set nothing up.
+            if (this.ShareVerifier == null)
+            {
+                return;
+            }
+
+            this.InventorApplication.UserInterfaceManager.UserInterfaceEvents.OnResetRibbonInterface -= this.UserInterfaceEvents_OnResetRibbonInterface;
+            _inventorEventHandler.Detach();
+            this.DeleteRibbonButton();
+            this.AppMenuItem.RemoveButton();
+            this.ShowSharedViewsPanelCmdObject.Remove();
+            this.SharedViewsUi.Delete();
+            SharedViewsWebView.Instance.GetHostObject().Clear();
+        }
 
         /// <summary>
         /// The add-in exposes no automation object.

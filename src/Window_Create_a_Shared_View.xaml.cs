@@ -42,6 +42,7 @@ namespace SharedViews
             doc = document;
 
             InitializeComponent();
+            m_uploadStatusDialog = new Window_ShowUploadingStatus();
 
             _isDrawing = false;
             // Drawings hide the option controls, because the hide options feed only the
@@ -182,6 +183,8 @@ namespace SharedViews
 
         internal async Task Publish()
         {
+            Processing_Press_ESC_To_Cancel.Visibility = Visibility.Visible;
+            m_ekc = new EscapeKeyChecker(this);
             try
             {
                 // Save options and parameters from Publish dialog
