@@ -41,7 +41,7 @@ namespace AddinNETFramework
             _listeners.Remove(key);
         }
 
-        public bool SignOn(object application)
+        public bool SignOn(Inventor.Application application)
         {
             _userName = Environment.UserName;
             _userId = Guid.NewGuid().ToString("N");
