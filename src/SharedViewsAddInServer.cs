@@ -346,9 +346,8 @@ namespace SharedViews
         }
 
         /// <summary>
-        /// The loop ends only when the list empties. Each pass removes one copy of the window
-        /// through UnregisterShareViewWindow; if that removal fails, the same window is taken again
-        /// and the loop does not end.
+        /// The loop ends only when the list empties. Each pass removes the window through
+        /// UnregisterShareViewWindow, even when cancelling its upload or closing it throws.
         /// </summary>
         private void terminateShareViewWindows()
         {
@@ -360,10 +359,10 @@ namespace SharedViews
                 {
                     window.CancelUploading();
                     window.CloseWindow();
-                    UnregisterShareViewWindow(window);
 
                     return true;
                 }, false);
+                UnregisterShareViewWindow(window);
             }
         }
 

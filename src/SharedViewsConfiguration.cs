@@ -15,14 +15,14 @@ namespace SharedViews
         {
         }
 
-        [ConfigurationProperty("IsHideComponentNames", DefaultValue = true, IsRequired = true, IsKey = true)]
+        [ConfigurationProperty("IsHideComponentNames", DefaultValue = true, IsRequired = false, IsKey = true)]
         public bool IsHideComponentNames
         {
             get { return (bool)this["IsHideComponentNames"]; }
             set { this["IsHideComponentNames"] = value; }
         }
 
-        [ConfigurationProperty("IsHidePartProperties", DefaultValue = true, IsRequired = true, IsKey = true)]
+        [ConfigurationProperty("IsHidePartProperties", DefaultValue = true, IsRequired = false, IsKey = true)]
         public bool IsHidePartProperties
         {
             get { return (bool)this["IsHidePartProperties"]; }
@@ -43,14 +43,14 @@ namespace SharedViews
         /// <summary>
         /// Empty defaults for host and scheme; Port stays null unless it is set.
         /// </summary>
-        [ConfigurationProperty("Host", DefaultValue = "", IsRequired = true, IsKey = true)]
+        [ConfigurationProperty("Host", DefaultValue = "", IsRequired = false, IsKey = true)]
         public string Host
         {
             get { return this["Host"].ToString(); }
             set { this["Host"] = value; }
         }
 
-        [ConfigurationProperty("Scheme", DefaultValue = "", IsRequired = true, IsKey = true)]
+        [ConfigurationProperty("Scheme", DefaultValue = "", IsRequired = false, IsKey = true)]
         public string Scheme
         {
             get { return this["Scheme"].ToString(); }
