@@ -207,18 +207,18 @@ namespace SharedViews
                     {
                         // The warning applies only to DWG drawings that have a model space sheet;
                         // AutoCAD blocks in a DWG without one raise no prompt.
-                        var hasModelImageSheet = false;
+                        var hasModelSpaceSheet = false;
                         var sheets = doc.Sheets;
                         foreach (Sheet sheet in sheets)
                         {
                             if (sheet.IsModelSpaceSheet)
                             {
-                                hasModelImageSheet = true;
+                                hasModelSpaceSheet = true;
                                 break; // Break out of the loop
                             }
                         }
 
-                        if (hasModelImageSheet)
+                        if (hasModelSpaceSheet)
                         {
                             // The prompt can appear once for each layout sheet with blocks, and
                             // any Cancel stops at once; OK moves on to the next sheet.

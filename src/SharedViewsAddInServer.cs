@@ -94,11 +94,11 @@ namespace SharedViews
                 var inventorVersionString = (string)registryKey.GetValue("RegistryVersion");
                 var subKeyString = "SOFTWARE\\Autodesk\\Inventor\\" + inventorVersionString;
 
-                using (var registryKey2 = Registry.LocalMachine.OpenSubKey(subKeyString))
+                using (var versionKey = Registry.LocalMachine.OpenSubKey(subKeyString))
                 {
-                    if (registryKey2 != null)
+                    if (versionKey != null)
                     {
-                        var value = registryKey2.GetValue("EnableCollaboration");
+                        var value = versionKey.GetValue("EnableCollaboration");
                         // The cast assumes a DWORD; a value of any other registry type throws
                         // InvalidCastException.
                         return value != null && 0 == (int)value;

@@ -227,9 +227,9 @@ namespace SharedViews
                     Process.Start(sInfo);
                 }
             }
-            catch (Exception uploaderError)
+            catch (Exception ex)
             {
-                SharedViewsAddInServer.Instance.ShowErrorMessage(uploaderError);
+                SharedViewsAddInServer.Instance.ShowErrorMessage(ex);
             }
         }
 

@@ -193,14 +193,14 @@ namespace SharedViews
                 m_ObfuscateLabels = CheckBox_HideComponentNames.IsChecked.Value;
 
                 string shared_view_name = Shared_View_Name_Input_Box.Text;
-                bool hasErrorInTranslatingFile = false;
+                bool hasTranslatedFile = false;
                 if (_isDrawing)
                 {
                     // The display name uses the user's text plus the source file's extension. The
                     // file on disk gets a random name, so two publishes never collide.
                     SharedFileDisplayName = shared_view_name + Path.GetExtension(InventorApiHelper.GetActiveDocumentFullFileName());
                     OutputFilePath = Path.Combine(GetSessionDirectory(), System.Guid.NewGuid().ToString() + "." + Extension.dwg);
-                    hasErrorInTranslatingFile = await AsyncTranslateDrawing();
+                    hasTranslatedFile = await AsyncTranslateDrawing();
                 }
                 else
                 {
@@ -208,7 +208,7 @@ namespace SharedViews
                     // random naming.
                     SharedFileDisplayName = shared_view_name + "." + Extension.collaboration;
                     OutputFilePath = Path.Combine(GetSessionDirectory(), System.Guid.NewGuid().ToString() + "." + Extension.collaboration);
-                    hasErrorInTranslatingFile = await AsyncTranslate();
+                    hasTranslatedFile = await AsyncTranslate();
                 }
 
                 // Escape is checked only after translation has finished, so a cancelled publish
@@ -220,7 +220,7 @@ namespace SharedViews
                 }
 
                 // Start uploading
-                if (hasErrorInTranslatingFile)
+                if (hasTranslatedFile)
                 {
                     SVxUploadingSession svxUploadingSession = new SVxUploadingSession();
                     svxUploadingSession.DisplayName = SharedFileDisplayName;
