@@ -81,13 +81,7 @@ namespace SharedViews
 
         public bool GetIsLoggedIn()
         {
-            bool loggedIn = false;
-
-            if (_loginMgr.IsLoginValid())
-            {
-                loggedIn = true;
-            }
-            return loggedIn;
+            return _loginMgr.IsLoginValid();
         }
 
         public void ErrorPageRefresh()
@@ -265,7 +259,7 @@ namespace SharedViews
                     var args = new Dictionary<string, string>();
                     // The failure message is formatted as "code - message", for example "404 - Not
                     // found".
-                    args.Add(CIPUtil.CIPAttributeName.AUploadFailureMessage.ToString(), $"{Convert.ToInt32(errorCode)} - {errorMessage}");
+                    args.Add(CIPUtil.CIPAttributeName.AUploadFailureMessage.ToString(), $"{errorCode} - {errorMessage}");
                     CIPUtil.CreateWaypoint(CIPUtil.CIPWaypointName.WSVShareUploadFailed, CIPUtil.CIPStateName.SSVSharedViews, args);
                 }
                 // The session is disposed after every completion report, so later calls with the

@@ -53,8 +53,8 @@ namespace SharedViews
                 Shared_View_Options.Visibility = Visibility.Collapsed;
                 CheckBox_HideComponentNames.Visibility = Visibility.Collapsed;
                 TextBlock_HideComponentNames.Visibility = Visibility.Collapsed;
-                CheckBox_HidePartProperties.Visibility = Visibility.Collapsed; ;
-                TextBlock_HidePartProperties.Visibility = Visibility.Collapsed; ;
+                CheckBox_HidePartProperties.Visibility = Visibility.Collapsed;
+                TextBlock_HidePartProperties.Visibility = Visibility.Collapsed;
             }
 
             // A null configuration leaves the checkboxes at their defaults. The checkbox handlers
@@ -79,8 +79,8 @@ namespace SharedViews
 
             // Setting IsChecked here raises the Checked or Unchecked handlers, which write the
             // same value back into the configuration.
-            CheckBox_HideComponentNames.IsChecked = (pdc.IsHideComponentNames);
-            CheckBox_HidePartProperties.IsChecked = (pdc.IsHidePartProperties);
+            CheckBox_HideComponentNames.IsChecked = pdc.IsHideComponentNames;
+            CheckBox_HidePartProperties.IsChecked = pdc.IsHidePartProperties;
         }
 
         private void Create_a_Shared_View_WindowTitleBar_CloseButton__Click(object sender, RoutedEventArgs e)
@@ -125,7 +125,7 @@ namespace SharedViews
         }
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            SharedViewsAddInServer.Instance.LaunchHelp(1);
+            SharedViewsAddInServer.Instance.LaunchHelp(F1Help.Help_Topic.Share_Design);
         }
 
         private void Create_a_Shared_View__KeyDown(object sender, KeyEventArgs e)
@@ -232,9 +232,9 @@ namespace SharedViews
 
                     if (!SharedViewsAddInServer.IsConnectionAvailable())
                     {
-                        // When there is no connection, the session is marked with -100 and the
+                        // When there is no connection, the session is marked with ErrorNoInternet and the
                         // status dialog is shown without any upload being queued.
-                        svxUploadingSession.ErrorCode = -100;
+                        svxUploadingSession.ErrorCode = SVxErrorCodes.ErrorNoInternet;
                         WpfUtilities.SetOwnerWindow(m_uploadStatusDialog, new IntPtr(SharedViewsAddInServer.Instance.InventorApplication.MainFrameHWND));
                         m_uploadStatusDialog.Show();
                     }
@@ -244,7 +244,7 @@ namespace SharedViews
                         // stays alive. CloseWindow and CancelUploading still reach the status
                         // dialog through it.
                         HideWindow();
-                        WpfUtilities.SetOwnerWindow(m_uploadStatusDialog, new IntPtr(SharedViewsAddInServer.Instance.InventorApplication.MainFrameHWND)); ;
+                        WpfUtilities.SetOwnerWindow(m_uploadStatusDialog, new IntPtr(SharedViewsAddInServer.Instance.InventorApplication.MainFrameHWND));
                         m_uploadStatusDialog.Show();
 
                         // The thumbnail is taken from the active view before the upload is queued,
