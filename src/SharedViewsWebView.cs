@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using AddinNETFramework;
 using Autodesk.Inventor.WebBrowser;
 using Inventor;
 using Newtonsoft.Json;
@@ -92,7 +93,7 @@ namespace SharedViews
         /// </summary>
         public void LoadShareViewUrl()
         {
-            var url = new UriBuilder(_hostObject.GetServerType() == 1 ? StagingUrl : ProductionUrl);
+            var url = new UriBuilder(_hostObject.GetServerType() == (int)A360LoginManager.ServerType.Staging ? StagingUrl : ProductionUrl);
             var mockServer = SharedViewsConfiguration.GetMockServerConfiguration();
             if (mockServer != null && !string.IsNullOrEmpty(mockServer.Host))
             {
